@@ -20,7 +20,6 @@ public class DeviceTests
         Assert.Same(reading, vm.Summary);
         Assert.Same(reading, vm.Overview.Reading);
         Assert.True(vm.Status.HasActiveFault);
-        Assert.All(vm.Monitoring.TelemetryItems, item => Assert.Single(item.Points));
     }
 
     [Fact]

@@ -28,7 +28,10 @@ public class MonitoringTests
         var current = vm.Monitoring.TelemetryItems.Single(item => item.Name == "Wire 2 A");
         Assert.Equal([Start.AddSeconds(30).Ticks, Start.AddSeconds(70).Ticks], current.Points.Select(p => p.X!.Value));
         Assert.All(current.Points, p => Assert.Equal(4.1, p.Y));
-        Assert.Same(vm.Monitoring.YAxes[1], vm.Monitoring.YAxes[current.Series.ScalesYAt]);
+        Assert.Equal(1, current.Series.ScalesYAt);
+
+        current.IsVisible = false;
+        Assert.False(current.Series.IsVisible);
     }
 
     [Fact]
