@@ -10,7 +10,12 @@ public class MonitoringTests
     private static readonly DateTime Start = new(2026, 1, 1, 12, 0, 0);
 
     private static DeviceReading Reading(int seconds, ushort milliamps = 4000) =>
-        new() { Time = Start.AddSeconds(seconds), Wires = DeviceReading.Parse(TestApp.Record(0, 12000, milliamps)).Wires, Temperatures = [40, 35] };
+        new()
+        {
+            Time = Start.AddSeconds(seconds),
+            Wires = DeviceReading.Parse(TestApp.Record(0, 12000, milliamps)).Wires,
+            Temperatures = [40, 35]
+        };
 
     [AvaloniaFact]
     public void ReadingsBecomePointsAndPointsOlderThanTheWindowGo()
