@@ -59,12 +59,11 @@ public abstract class ChartViewModel : ObservableObject
 
     protected static string CsvHeader => "time," + string.Join(',', MonitoringViewModel.TelemetryItem.Names);
 
-    protected static string CsvRow(string time, DeviceReading reading) =>
-        string.Join(',', reading.Channels.Select(v => v.ToString(CultureInfo.InvariantCulture)).Prepend(time));
+    protected static string CsvRow(string time, double[] values) =>
+        string.Join(',', values.Select(v => v.ToString(CultureInfo.InvariantCulture)).Prepend(time));
 
-    protected void AddPoints(double x, DeviceReading reading)
+    protected void AddPoints(double x, double[] values)
     {
-        var values = reading.Channels;
         for (var i = 0; i < Items.Length; i++)
         {
             Items[i].Points.Add(new ObservablePoint(x, values[i]));

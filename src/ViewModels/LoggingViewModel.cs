@@ -56,7 +56,7 @@ public partial class LoggingViewModel(DeviceConnection device) : ChartViewModel(
 
     public async Task ExportCsvAsync(string path)
     {
-        var rows = DeviceReading.ParseAll(_log).Select(r => CsvRow(r.TimeStamp.ToString(), r));
+        var rows = DeviceReading.ParseAll(_log).Select(r => CsvRow(r.TimeStamp.ToString(), r.Channels));
         await File.WriteAllLinesAsync(path, rows.Prepend(CsvHeader));
         StatusText = $"Exported {RecordCount} records to {path}.";
     }
@@ -118,7 +118,7 @@ public partial class LoggingViewModel(DeviceConnection device) : ChartViewModel(
 
         foreach (var reading in DeviceReading.ParseAll(log))
         {
-            AddPoints(reading.TimeStamp, reading);
+            AddPoints(reading.TimeStamp, reading.Channels);
         }
     }
 }

@@ -41,7 +41,8 @@ public partial class MonitoringViewModel : ChartViewModel
     /// <summary>Adds a point to every series, drops those older than the window and exports a row.</summary>
     public void AddReading(DeviceReading reading)
     {
-        AddPoints(reading.Time.Ticks, reading);
+        var values = reading.Channels;
+        AddPoints(reading.Time.Ticks, values);
         var oldest = (reading.Time - TimeSpan.FromSeconds(TimeWindowSeconds)).Ticks;
         foreach (var item in Items)
         {
@@ -51,7 +52,7 @@ public partial class MonitoringViewModel : ChartViewModel
             }
         }
 
-        _csv?.WriteLine(CsvRow(reading.Time.ToString("o"), reading));
+        _csv?.WriteLine(CsvRow(reading.Time.ToString("o"), values));
     }
 
     public void StartCsvExport(string path)

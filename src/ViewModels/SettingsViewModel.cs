@@ -66,8 +66,11 @@ public partial class SettingsViewModel : ObservableObject
             _ => ThemeVariant.Default
         };
         app.Resources["AppBackgroundBrush"] = new SolidColorBrush(Color.Parse(SelectedBackgroundColor), BackgroundOpacity);
+    }
 
-        if (AutoStart)
+    partial void OnAutoStartChanged(bool value)
+    {
+        if (value)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_autoStartEntry)!);
             File.WriteAllText(_autoStartEntry,
