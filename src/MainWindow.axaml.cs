@@ -69,8 +69,7 @@ public partial class MainWindow : Window
         var theme = ActualThemeVariant;
         // A brush set directly on the window takes precedence over the theme resource, so it is
         // reported first.
-        var bgImageBrush = Background as Avalonia.Media.ImageBrush;
-        if (bgImageBrush != null)
+        if (Background is Avalonia.Media.ImageBrush bgImageBrush)
         {
             Console.WriteLine($"Theme={theme}, BackgroundImage={bgImageBrush.Source}");
             return;
