@@ -29,10 +29,9 @@ public partial class App : Application
     public static MainWindow CreateMainWindow(DeviceConnection device, SettingsViewModel settings)
     {
         settings.Apply();
-        return new MainWindow
-        {
-            DataContext = new MainWindowViewModel(device, settings),
-            WindowState = settings.StartMinimized ? WindowState.Minimized : WindowState.Normal
-        };
+        var window = new MainWindow { DataContext = new MainWindowViewModel(device, settings) };
+        // On X11 a window state set before the window is shown is dropped, so it is set once the window has opened.
+        window.Opened += (_, _) => window.WindowState = settings.StartMinimized ? WindowState.Minimized : WindowState.Normal;
+        return window;
     }
 }

@@ -70,6 +70,8 @@ public class SettingsTests
         Application.Current.RequestedThemeVariant = ThemeVariant.Dark;
         Application.Current.Resources.Remove("AppBackgroundBrush");
         var window = App.CreateMainWindow(new DeviceConnection(), again);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal(ThemeVariant.Light, Application.Current.RequestedThemeVariant);
         var brush = (SolidColorBrush)Application.Current.Resources["AppBackgroundBrush"]!;
         Assert.Equal((Colors.Navy, 0.5), (brush.Color, brush.Opacity));

@@ -32,7 +32,8 @@ public partial class SettingsViewModel : ObservableObject
     private double _backgroundOpacity = 0.2;
 
     public SettingsViewModel()
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WireView2"),
+        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+                Environment.SpecialFolderOption.Create), "WireView2"),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "autostart"))
     {
     }
